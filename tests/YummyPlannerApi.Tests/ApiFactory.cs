@@ -1,14 +1,16 @@
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
-using System.Text.Json;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
 using YummyPlannerApi.Data;
 using YummyPlannerApi.Models;
+using YummyPlannerApi.Models.Facil;
 
 namespace YummyPlannerApi.Tests
 {
+    public record Tokens(string AccessToken, string RefreshToken);
+
     // El servicio completo, con sus dos bases SQLite en una carpeta temporal
     public class ApiFactory : WebApplicationFactory<Program>
     {
@@ -21,35 +23,47 @@ namespace YummyPlannerApi.Tests
             builder.UseSetting("ConnectionStrings:Rentacar", $"Data Source={_folder}/rentacar.db;Pooling=False");
         }
 
-        public T Db<T>(Func<VehiclesDbContext, T> work) => InScope(work);
-
-        public T Legacy<T>(Func<RentacarDbContext, T> work) => InScope(work);
-
-        private T InScope<TContext, T>(Func<TContext, T> work) where TContext : Microsoft.EntityFrameworkCore.DbContext
+        public T Db<T>(Func<VehiclesDbContext, T> work)
         {
             using var scope = Services.CreateScope();
-            var context = scope.ServiceProvider.GetRequiredService<TContext>();
-            var result = work(context);
-            context.SaveChanges();
+            var db = scope.ServiceProvider.GetRequiredService<VehiclesDbContext>();
+            var result = work(db);
+            db.SaveChanges();
             return result;
+        }
+
+        public void AddLegacyUsers(params FacilUser[] users)
+        {
+            using var scope = Services.CreateScope();
+            var db = scope.ServiceProvider.GetRequiredService<RentacarDbContext>();
+            db.FacilUsers.AddRange(users);
+            db.SaveChanges();
         }
 
         public NewFacilUser AddUser(string username, int level = 3, int city = 1, bool active = true) =>
             Db(db => db.Users.Add(new NewFacilUser { Username = username, UserLevel = level, CityId = city, IsActive = active }).Entity);
 
-        public async Task<JsonElement> LoginAsync(HttpClient client, string username)
+        public Task<HttpResponseMessage> PostAsync(string path, object body) => CreateClient().PostAsJsonAsync(Base + path, body);
+
+        public async Task<Tokens> LoginAsync(string username)
         {
-            var response = await client.PostAsJsonAsync($"{Base}/login", new { username });
+            var response = await PostAsync("/login", new { username });
             response.EnsureSuccessStatusCode();
-            return await response.Content.ReadFromJsonAsync<JsonElement>();
+            return (await response.Content.ReadFromJsonAsync<Tokens>())!;
         }
 
-        public async Task<HttpClient> ClientOfAsync(string username)
+        public Task<HttpResponseMessage> RefreshAsync(string username, string refreshToken) =>
+            CreateClient().PostAsync($"{Base}/refresh-token", new FormUrlEncodedContent(new Dictionary<string, string>
+            {
+                ["Username"] = username,
+                ["RefreshToken"] = refreshToken
+            }));
+
+        public async Task<HttpResponseMessage> GetAsUserAsync(string path, string username)
         {
             var client = CreateClient();
-            var tokens = await LoginAsync(client, username);
-            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", tokens.GetProperty("accessToken").GetString());
-            return client;
+            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", (await LoginAsync(username)).AccessToken);
+            return await client.GetAsync(Base + path);
         }
 
         public override async ValueTask DisposeAsync()

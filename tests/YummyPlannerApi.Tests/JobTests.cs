@@ -1,13 +1,12 @@
-using System.Net;
 using System.Net.Http.Json;
-using System.Text.Json;
 using YummyPlannerApi.Models;
 using YummyPlannerApi.Models.Facil;
+using static System.Net.HttpStatusCode;
 using static YummyPlannerApi.Tests.ApiFactory;
 
 namespace YummyPlannerApi.Tests
 {
-    // Una prueba corta por cada trabajo del controlador
+    // Una prueba por trabajo del controlador, con sus reglas y caminos de error
     public class JobTests
     {
         [Fact]
@@ -16,124 +15,144 @@ namespace YummyPlannerApi.Tests
             using var api = new ApiFactory();
             api.Db(db => { db.Cars.AddRange(new Car(), new Car()); return 0; });
 
-            var cars = await api.CreateClient().GetFromJsonAsync<JsonElement[]>($"{Base}/get-cars");
+            var cars = await api.CreateClient().GetFromJsonAsync<Car[]>($"{Base}/get-cars");
 
             Assert.Equal(2, cars!.Length);
         }
 
         [Fact]
-        public async Task Login_SavesRefreshTokenForFourDays()
+        public async Task Login_RefusesUnknownUser_AndKeepsOneFourDayTokenPerUser()
         {
             using var api = new ApiFactory();
-            var user = api.AddUser("ANA");
+            api.AddUser("ANA");
 
-            var tokens = await api.LoginAsync(api.CreateClient(), "ANA");
+            Assert.Equal(Unauthorized, (await api.PostAsync("/login", new { username = "NADIE" })).StatusCode);
+            await api.LoginAsync("ANA");
+            var tokens = await api.LoginAsync("ANA");
 
-            Assert.False(string.IsNullOrEmpty(tokens.GetProperty("accessToken").GetString()));
-            var saved = api.Db(db => db.UserTokens.Single(t => t.UserId == user.Id));
-            Assert.Equal(tokens.GetProperty("refreshToken").GetString(), saved.RefreshToken);
+            var saved = api.Db(db => db.UserTokens.Single());
+            Assert.Equal(tokens.RefreshToken, saved.RefreshToken);
             Assert.InRange(saved.RefreshTokenExpiracy, DateTime.UtcNow.AddDays(3.9), DateTime.UtcNow.AddDays(4));
         }
 
         [Fact]
-        public async Task GetUser_ReturnsTheTokensUser()
+        public async Task GetUser_ReturnsTheTokensUser_AndNeedsAToken()
         {
             using var api = new ApiFactory();
             api.AddUser("ANA");
             api.AddUser("LUIS");
-            var client = await api.ClientOfAsync("LUIS");
 
-            var user = await client.GetFromJsonAsync<JsonElement>($"{Base}/getuser");
+            var user = await (await api.GetAsUserAsync("/getuser", "LUIS")).Content.ReadFromJsonAsync<NewFacilUser>();
 
-            Assert.Equal("LUIS", user.GetProperty("username").GetString());
+            Assert.Equal("LUIS", user!.Username);
+            Assert.Equal(Unauthorized, (await api.CreateClient().GetAsync($"{Base}/getuser")).StatusCode);
+            Assert.Equal(Unauthorized, (await api.CreateClient().GetAsync($"{Base}/get-agents")).StatusCode);
         }
 
         [Fact]
-        public async Task GetAgents_ListsAgentsOfTheCity()
+        public async Task GetAgents_FollowsTheCallersLevel()
         {
             using var api = new ApiFactory();
-            api.AddUser("ANA");
-            api.AddUser("LUIS", level: 2);
-            var client = await api.ClientOfAsync("ANA");
+            api.AddUser("JEFA", level: 3);
+            api.AddUser("ANA", level: 2);
+            api.AddUser("SUPER", level: 4);
+            api.AddUser("OTRA", level: 2, city: 2);
+            api.AddUser("CERO", level: 2, city: 0);
+            api.AddUser("BAJA", level: 2, active: false);
+            api.AddUser("ADMIN", level: 2);
+            async Task<IEnumerable<string>> AgentsOf(string username) =>
+                (await (await api.GetAsUserAsync("/get-agents", username)).Content.ReadFromJsonAsync<NewFacilUser[]>())!.Select(u => u.Username);
 
-            var agents = await client.GetFromJsonAsync<JsonElement[]>($"{Base}/get-agents");
-
-            Assert.Equal(new[] { "ANA", "LUIS" }, agents!.Select(a => a.GetProperty("username").GetString()));
+            Assert.Equal(new[] { "JEFA", "ANA" }, await AgentsOf("JEFA"));
+            Assert.Equal(new[] { "JEFA", "ANA", "SUPER", "OTRA" }, await AgentsOf("SUPER"));
+            Assert.Equal(Unauthorized, (await api.GetAsUserAsync("/get-agents", "ANA")).StatusCode);
         }
 
         [Fact]
-        public async Task PostFollowUpTicket_AddsTicket()
+        public async Task PostFollowUpTicket_AddsNewTicket_AndUpdatesExistingOne()
         {
             using var api = new ApiFactory();
 
-            var response = await api.CreateClient().PostAsJsonAsync($"{Base}/quality/post-followup-ticket", new { userId = 1, costumerName = "Cliente" });
+            var id = await (await api.PostAsync("/quality/post-followup-ticket", new { userId = 1, costumerName = "Antes" })).Content.ReadFromJsonAsync<int>();
+            var response = await api.PostAsync("/quality/post-followup-ticket", new { ticketId = id, userId = 1, costumerName = "Después", isClosed = true });
 
-            var id = await response.Content.ReadFromJsonAsync<int>();
+            Assert.Equal(id, await response.Content.ReadFromJsonAsync<int>());
             var ticket = api.Db(db => db.FacilFollowUpTicket.Single());
-            Assert.Equal(ticket.TicketId, id);
-            Assert.Equal("Cliente", ticket.CostumerName);
-            Assert.InRange(ticket.CreatedDate, DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow.AddMinutes(1));
+            Assert.Equal((id, "Después", true), (ticket.TicketId, ticket.CostumerName, ticket.IsClosed));
+            Assert.InRange(ticket.CreatedDate, DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow);
         }
 
         [Fact]
-        public async Task GetTickets_ListsTheUsersOpenTickets()
+        public async Task GetTickets_ListsTheUsersRecentTicketsOfTheState_WithTheirAttempts()
         {
             using var api = new ApiFactory();
-            var client = api.CreateClient();
-            await client.PostAsJsonAsync($"{Base}/quality/post-followup-ticket", new { userId = 1, costumerName = "Cliente" });
+            var tickets = new[]
+            {
+                new FacilFollowUpTicket { UserId = 1, CostumerName = "Abierto" },
+                new FacilFollowUpTicket { UserId = 1, IsClosed = true },
+                new FacilFollowUpTicket { UserId = 2 },
+                new FacilFollowUpTicket { UserId = 1, CreatedDate = DateTime.UtcNow.AddDays(-31) }
+            };
+            api.Db(db => { db.AddRange(tickets); return 0; });
+            await api.PostAsync("/quality/do-follow-up", new { tickets[0].TicketId, description = "Llamada" });
 
-            var response = await client.PostAsJsonAsync($"{Base}/quality/get-tickets", new { userId = 1, isClosed = false });
+            var response = await api.PostAsync("/quality/get-tickets", new { userId = 1, isClosed = false });
 
-            var tickets = await response.Content.ReadFromJsonAsync<JsonElement[]>();
-            Assert.Equal("Cliente", Assert.Single(tickets!).GetProperty("costumerName").GetString());
+            var ticket = Assert.Single((await response.Content.ReadFromJsonAsync<FacilFollowUpTicketDto[]>())!);
+            Assert.Equal("Abierto", ticket.CostumerName);
+            Assert.Equal("Llamada", Assert.Single(ticket.FacilFollowUpAttemps).Description);
         }
 
         [Fact]
-        public async Task DoFollowUp_SavesAttemptWithNumberAndDate()
+        public async Task DoFollowUp_NumbersAttemptsPerTicket_AndRefusesABodyThatDoesNotBind()
         {
             using var api = new ApiFactory();
-            var ticketId = api.Db(db => db.FacilFollowUpTicket.Add(new FacilFollowUpTicket { UserId = 1 }).Entity).TicketId;
+            var tickets = new[] { new FacilFollowUpTicket(), new FacilFollowUpTicket() };
+            api.Db(db => { db.AddRange(tickets); return 0; });
 
-            var response = await api.CreateClient().PostAsJsonAsync($"{Base}/quality/do-follow-up", new { ticketId, description = "Llamada" });
+            foreach (var ticket in new[] { tickets[1], tickets[0], tickets[0] })
+            {
+                Assert.Equal(OK, (await api.PostAsync("/quality/do-follow-up", new { ticket.TicketId })).StatusCode);
+            }
+            Assert.Equal(BadRequest, (await api.PostAsync("/quality/do-follow-up", new { ticketId = "uno" })).StatusCode);
 
-            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-            var attempt = api.Db(db => db.FacilFollowAttemp.Single());
-            Assert.Equal((ticketId, 1, "Llamada"), (attempt.TicketId, attempt.AttempNumber, attempt.Description));
-            Assert.InRange(attempt.Date, DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow);
+            var attempts = api.Db(db => db.FacilFollowAttemp.Where(a => a.TicketId == tickets[0].TicketId).ToList());
+            Assert.Equal(new[] { 1, 2 }, attempts.Select(a => a.AttempNumber));
+            Assert.InRange(attempts[0].Date, DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow);
+            Assert.Equal(3, api.Db(db => db.FacilFollowAttemp.Count()));
         }
 
         [Fact]
-        public async Task RefreshToken_GivesNewTokens()
+        public async Task RefreshToken_ReplacesTheToken_AndRefusesWrongUnknownUsedAndExpiredOnes()
         {
             using var api = new ApiFactory();
             api.AddUser("ANA");
-            var client = api.CreateClient();
-            var login = await api.LoginAsync(client, "ANA");
+            var old = (await api.LoginAsync("ANA")).RefreshToken;
 
-            var response = await client.PostAsync($"{Base}/refresh-token", new FormUrlEncodedContent(new Dictionary<string, string>
-            {
-                ["Username"] = "ANA",
-                ["RefreshToken"] = login.GetProperty("refreshToken").GetString()!
-            }));
+            Assert.Equal(Unauthorized, (await api.RefreshAsync("ANA", "otro")).StatusCode);
+            Assert.Equal(Unauthorized, (await api.RefreshAsync("NADIE", old)).StatusCode);
+            var tokens = await (await api.RefreshAsync("ANA", old)).Content.ReadFromJsonAsync<Tokens>();
+            Assert.Equal(tokens!.RefreshToken, api.Db(db => db.UserTokens.Single().RefreshToken));
+            Assert.NotEmpty(tokens.AccessToken);
+            Assert.Equal(Unauthorized, (await api.RefreshAsync("ANA", old)).StatusCode);
 
-            var tokens = await response.Content.ReadFromJsonAsync<JsonElement>();
-            var newRefreshToken = tokens.GetProperty("refreshToken").GetString();
-            Assert.NotEqual(login.GetProperty("refreshToken").GetString(), newRefreshToken);
-            Assert.Equal(newRefreshToken, api.Db(db => db.UserTokens.Single().RefreshToken));
-            Assert.False(string.IsNullOrEmpty(tokens.GetProperty("accessToken").GetString()));
+            api.Db(db => db.UserTokens.Single().RefreshTokenExpiracy = DateTime.UtcNow.AddMinutes(-1));
+            Assert.Equal(Unauthorized, (await api.RefreshAsync("ANA", tokens.RefreshToken)).StatusCode);
         }
 
         [Fact]
-        public async Task MigrateUsers_AddsLegacyUsersAsActive()
+        public async Task MigrateUsers_AddsEachNewLegacyUserOnceAsActive()
         {
             using var api = new ApiFactory();
-            api.Legacy(db => { db.FacilUsers.Add(new FacilUser { Username = "ANA", FullName = "Ana Ruiz", IsActive = 0, UserLevel = 3, CityId = 2 }); return 0; });
+            api.AddUser("LUIS", level: 2);
+            FacilUser Legacy(string username, int isActive = 0) => new() { Username = username, FullName = "Ana Ruiz", IsActive = isActive, UserLevel = 4, CityId = 2 };
+            api.AddLegacyUsers(Legacy("ANA"), Legacy("ANA"), Legacy("LUIS"), Legacy("VIEJO", isActive: 1));
 
-            var response = await api.CreateClient().PostAsync(Base, null);
+            Assert.Equal(OK, (await api.CreateClient().PostAsync(Base, null)).StatusCode);
 
-            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-            var user = api.Db(db => db.Users.Single());
-            Assert.Equal(("ANA", "Ana Ruiz", true, 3, 2), (user.Username, user.FullName, user.IsActive, user.UserLevel, user.CityId));
+            var users = api.Db(db => db.Users.ToList());
+            Assert.Equal(new[] { "LUIS", "ANA" }, users.Select(u => u.Username));
+            Assert.Equal(("Ana Ruiz", true, 4, 2), (users[1].FullName, users[1].IsActive, users[1].UserLevel, users[1].CityId));
         }
     }
 }
