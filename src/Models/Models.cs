@@ -1,3 +1,5 @@
+using System.ComponentModel.DataAnnotations;
+
 namespace YummyPlannerApi.Models
 {
     public class Car
@@ -19,7 +21,7 @@ namespace YummyPlannerApi.Models
     // Un refresh token por usuario: UserId es la llave y la foránea
     public class UserToken
     {
-        [System.ComponentModel.DataAnnotations.Key]
+        [Key]
         public int UserId { get; set; }
         public string RefreshToken { get; set; } = "";
         public DateTime RefreshTokenExpiracy { get; set; }
