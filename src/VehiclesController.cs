@@ -134,6 +134,7 @@ namespace YummyPlannerApi.Controllers
             return Ok(employees);
         }
 
+        [Authorize]
         [HttpPost("quality/post-followup-ticket")]
         public async Task<IActionResult> PostNewFollowUp([FromBody] FacilFollowUpTicket model)
         {
@@ -160,6 +161,7 @@ namespace YummyPlannerApi.Controllers
             return Ok(model.TicketId);
         }
 
+        [Authorize]
         [HttpPost("quality/get-tickets")]
         public async Task<IActionResult> GetTickets([FromBody] GetTicketModel ticketModel) 
         {
@@ -194,6 +196,7 @@ namespace YummyPlannerApi.Controllers
 
         }
 
+        [Authorize]
         [HttpPost("quality/do-follow-up")]
         public async Task<IActionResult> DoFollowUpAttemp([FromBody] FacilFollowUpAttemp followAttemp)
         {
@@ -216,7 +219,8 @@ namespace YummyPlannerApi.Controllers
             return user;
         }
 
-        public async void MigrateUsers()
+        [Authorize]
+        public async Task MigrateUsers()
         {
             var facilRentacarUsers = rentacarDbContext.FacilUsers.Where(u => u.IsActive == 0)
             .GroupBy(u => u.Username) // Elimina duplicados por Username

@@ -59,12 +59,15 @@ namespace YummyPlannerApi.Tests
                 ["RefreshToken"] = refreshToken
             }));
 
-        public async Task<HttpResponseMessage> GetAsUserAsync(string path, string username)
+        public async Task<HttpClient> ClientOfAsync(string username)
         {
             var client = CreateClient();
             client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", (await LoginAsync(username)).AccessToken);
-            return await client.GetAsync(Base + path);
+            return client;
         }
+
+        public async Task<HttpResponseMessage> GetAsUserAsync(string path, string username) =>
+            await (await ClientOfAsync(username)).GetAsync(Base + path);
 
         public override async ValueTask DisposeAsync()
         {

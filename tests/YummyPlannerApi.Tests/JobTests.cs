@@ -72,9 +72,12 @@ namespace YummyPlannerApi.Tests
         public async Task PostFollowUpTicket_AddsNewTicket_AndUpdatesExistingOne()
         {
             using var api = new ApiFactory();
+            api.AddUser("ANA");
+            var client = await api.ClientOfAsync("ANA");
 
-            var id = await (await api.PostAsync("/quality/post-followup-ticket", new { userId = 1, costumerName = "Antes" })).Content.ReadFromJsonAsync<int>();
-            var response = await api.PostAsync("/quality/post-followup-ticket", new { ticketId = id, userId = 1, costumerName = "Después", isClosed = true });
+            var id = await (await client.PostAsJsonAsync($"{Base}/quality/post-followup-ticket", new { userId = 1, costumerName = "Antes" })).Content.ReadFromJsonAsync<int>();
+            var response = await client.PostAsJsonAsync($"{Base}/quality/post-followup-ticket", new { ticketId = id, userId = 1, costumerName = "Después", isClosed = true });
+            Assert.Equal(Unauthorized, (await api.PostAsync("/quality/post-followup-ticket", new { ticketId = id, userId = 2 })).StatusCode);
 
             Assert.Equal(id, await response.Content.ReadFromJsonAsync<int>());
             var ticket = api.Db(db => db.FacilFollowUpTicket.Single());
@@ -94,9 +97,12 @@ namespace YummyPlannerApi.Tests
                 new FacilFollowUpTicket { UserId = 1, CreatedDate = DateTime.UtcNow.AddDays(-31) }
             };
             api.Db(db => { db.AddRange(tickets); return 0; });
-            await api.PostAsync("/quality/do-follow-up", new { tickets[0].TicketId, description = "Llamada" });
+            api.AddUser("ANA");
+            var client = await api.ClientOfAsync("ANA");
+            await client.PostAsJsonAsync($"{Base}/quality/do-follow-up", new { tickets[0].TicketId, description = "Llamada" });
 
-            var response = await api.PostAsync("/quality/get-tickets", new { userId = 1, isClosed = false });
+            var response = await client.PostAsJsonAsync($"{Base}/quality/get-tickets", new { userId = 1, isClosed = false });
+            Assert.Equal(Unauthorized, (await api.PostAsync("/quality/get-tickets", new { userId = 1, isClosed = false })).StatusCode);
 
             var ticket = Assert.Single((await response.Content.ReadFromJsonAsync<FacilFollowUpTicketDto[]>())!);
             Assert.Equal("Abierto", ticket.CostumerName);
@@ -109,12 +115,15 @@ namespace YummyPlannerApi.Tests
             using var api = new ApiFactory();
             var tickets = new[] { new FacilFollowUpTicket(), new FacilFollowUpTicket() };
             api.Db(db => { db.AddRange(tickets); return 0; });
+            api.AddUser("ANA");
+            var client = await api.ClientOfAsync("ANA");
 
             foreach (var ticket in new[] { tickets[1], tickets[0], tickets[0] })
             {
-                Assert.Equal(OK, (await api.PostAsync("/quality/do-follow-up", new { ticket.TicketId })).StatusCode);
+                Assert.Equal(OK, (await client.PostAsJsonAsync($"{Base}/quality/do-follow-up", new { ticket.TicketId })).StatusCode);
             }
-            Assert.Equal(BadRequest, (await api.PostAsync("/quality/do-follow-up", new { ticketId = "uno" })).StatusCode);
+            Assert.Equal(BadRequest, (await client.PostAsJsonAsync($"{Base}/quality/do-follow-up", new { ticketId = "uno" })).StatusCode);
+            Assert.Equal(Unauthorized, (await api.PostAsync("/quality/do-follow-up", new { tickets[0].TicketId })).StatusCode);
 
             var attempts = api.Db(db => db.FacilFollowAttemp.Where(a => a.TicketId == tickets[0].TicketId).ToList());
             Assert.Equal(new[] { 1, 2 }, attempts.Select(a => a.AttempNumber));
@@ -148,11 +157,18 @@ namespace YummyPlannerApi.Tests
             FacilUser Legacy(string username, int isActive = 0) => new() { Username = username, FullName = "Ana Ruiz", IsActive = isActive, UserLevel = 4, CityId = 2 };
             api.AddLegacyUsers(Legacy("ANA"), Legacy("ANA"), Legacy("LUIS"), Legacy("VIEJO", isActive: 1));
 
-            Assert.Equal(OK, (await api.CreateClient().PostAsync(Base, null)).StatusCode);
+            var client = await api.ClientOfAsync("LUIS");
+
+            Assert.Equal(Unauthorized, (await api.CreateClient().PostAsync(Base, null)).StatusCode);
+            Assert.Equal(OK, (await client.PostAsync(Base, null)).StatusCode);
 
             var users = api.Db(db => db.Users.ToList());
             Assert.Equal(new[] { "LUIS", "ANA" }, users.Select(u => u.Username));
             Assert.Equal(("Ana Ruiz", true, 4, 2), (users[1].FullName, users[1].IsActive, users[1].UserLevel, users[1].CityId));
+
+            // Un fallo de la migración llega a quien la pidió
+            api.AddLegacyUsers(new FacilUser { Username = "SIN NIVEL" });
+            Assert.Equal(InternalServerError, (await client.PostAsync(Base, null)).StatusCode);
         }
     }
 }
