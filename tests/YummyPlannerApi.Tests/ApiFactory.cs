@@ -43,7 +43,8 @@ namespace YummyPlannerApi.Tests
         public NewFacilUser AddUser(string username, int level = 3, int city = 1, bool active = true) =>
             Db(db => db.Users.Add(new NewFacilUser { Username = username, UserLevel = level, CityId = city, IsActive = active }).Entity);
 
-        public Task<HttpResponseMessage> PostAsync(string path, object body) => CreateClient().PostAsJsonAsync(Base + path, body);
+        public Task<HttpResponseMessage> PostAsync(string path, object body, HttpClient? client = null) =>
+            (client ?? CreateClient()).PostAsJsonAsync(Base + path, body);
 
         public async Task<Tokens> LoginAsync(string username)
         {

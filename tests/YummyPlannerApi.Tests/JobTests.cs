@@ -75,8 +75,8 @@ namespace YummyPlannerApi.Tests
             api.AddUser("ANA");
             var client = await api.ClientOfAsync("ANA");
 
-            var id = await (await client.PostAsJsonAsync($"{Base}/quality/post-followup-ticket", new { userId = 1, costumerName = "Antes" })).Content.ReadFromJsonAsync<int>();
-            var response = await client.PostAsJsonAsync($"{Base}/quality/post-followup-ticket", new { ticketId = id, userId = 1, costumerName = "Después", isClosed = true });
+            var id = await (await api.PostAsync("/quality/post-followup-ticket", new { userId = 1, costumerName = "Antes" }, client)).Content.ReadFromJsonAsync<int>();
+            var response = await api.PostAsync("/quality/post-followup-ticket", new { ticketId = id, userId = 1, costumerName = "Después", isClosed = true }, client);
             Assert.Equal(Unauthorized, (await api.PostAsync("/quality/post-followup-ticket", new { ticketId = id, userId = 2 })).StatusCode);
 
             Assert.Equal(id, await response.Content.ReadFromJsonAsync<int>());
@@ -99,9 +99,9 @@ namespace YummyPlannerApi.Tests
             api.Db(db => { db.AddRange(tickets); return 0; });
             api.AddUser("ANA");
             var client = await api.ClientOfAsync("ANA");
-            await client.PostAsJsonAsync($"{Base}/quality/do-follow-up", new { tickets[0].TicketId, description = "Llamada" });
+            await api.PostAsync("/quality/do-follow-up", new { tickets[0].TicketId, description = "Llamada" }, client);
 
-            var response = await client.PostAsJsonAsync($"{Base}/quality/get-tickets", new { userId = 1, isClosed = false });
+            var response = await api.PostAsync("/quality/get-tickets", new { userId = 1, isClosed = false }, client);
             Assert.Equal(Unauthorized, (await api.PostAsync("/quality/get-tickets", new { userId = 1, isClosed = false })).StatusCode);
 
             var ticket = Assert.Single((await response.Content.ReadFromJsonAsync<FacilFollowUpTicketDto[]>())!);
@@ -120,9 +120,9 @@ namespace YummyPlannerApi.Tests
 
             foreach (var ticket in new[] { tickets[1], tickets[0], tickets[0] })
             {
-                Assert.Equal(OK, (await client.PostAsJsonAsync($"{Base}/quality/do-follow-up", new { ticket.TicketId })).StatusCode);
+                Assert.Equal(OK, (await api.PostAsync("/quality/do-follow-up", new { ticket.TicketId }, client)).StatusCode);
             }
-            Assert.Equal(BadRequest, (await client.PostAsJsonAsync($"{Base}/quality/do-follow-up", new { ticketId = "uno" })).StatusCode);
+            Assert.Equal(BadRequest, (await api.PostAsync("/quality/do-follow-up", new { ticketId = "uno" }, client)).StatusCode);
             Assert.Equal(Unauthorized, (await api.PostAsync("/quality/do-follow-up", new { tickets[0].TicketId })).StatusCode);
 
             var attempts = api.Db(db => db.FacilFollowAttemp.Where(a => a.TicketId == tickets[0].TicketId).ToList());
