@@ -36,8 +36,8 @@ namespace YummyPlannerApi.Controllers
         {
             try
             {
-                var employees = await _dbContext.Cars.ToListAsync(); // Consultar todos los autos
-                return Ok(employees); // Devolver la lista de autos
+                var cars = await _dbContext.Cars.ToListAsync(); // Consultar todos los autos
+                return Ok(cars); // Devolver la lista de autos
             }
             catch (Exception ex)
             {
