@@ -214,7 +214,7 @@ namespace YummyPlannerApi.Controllers
 
         private async Task<NewFacilUser> GetCurrentUser()
         {
-            var username = User.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier")?.Value;
+            var username = User.FindFirst(ClaimTypes.NameIdentifier)?.Value;
             var user = await _dbContext.Users.FirstOrDefaultAsync(u => u.Username == username);
             return user;
         }
