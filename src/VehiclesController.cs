@@ -300,8 +300,8 @@ namespace YummyPlannerApi.Controllers
         private string GenerateJwtToken(NewFacilUser user)
         {
             var securityKey = _configuration["JwtSettings:SecurityKey"];
-            var securityKeyBytes = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(securityKey));
-            var signingCredentials = new SigningCredentials(securityKeyBytes, SecurityAlgorithms.HmacSha256);
+            var signingKey = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(securityKey));
+            var signingCredentials = new SigningCredentials(signingKey, SecurityAlgorithms.HmacSha256);
 
             var claims = new[]
             {
